@@ -69,6 +69,13 @@ public class DotnetActionState
         }
     }
 } 
+
+// One parameter of an action, carried in DotnetActionState.Params
+[Serializable]
+public class DotnetActionParam
+{
+}
+
 /*
  * This class helps you save state that is to be passed between the Install, 
  * Commit, Rollback and Uninstall methods.
