@@ -35,15 +35,15 @@ namespace Autodesk.Acc.Client
         /// <param name="logger">A logger instance for tracking request information</param>
         /// <param name="requestName">A RequestName enumeration value that identifies the request.
         /// The enum value's name will be converted to a request name string</param>
-        /// <param name="location">A CallerLocation object containing file and line information about the calling location for log tracking</param>
-        /// <param name="logMessageTemplate">A message template string for logging, supports parameter placeholders (e.g., "{ProjectId}")</param>
+        /// <param name="unitOfWork">A message template string for logging that names the work, supports parameter placeholders (e.g., "{ProjectId}")</param>
+        /// <param name="location">An optional CallerLocation object containing file and line information about the calling location for log tracking</param>
         /// <param name="logArgs">Optional log parameters that match the parameter placeholders in the message template</param>
         /// <returns>An ISelectMethod to configure the HTTP request</returns>
         /// <exception cref="ArgumentNullException">Thrown when client is null</exception>
-        public static ISelectMethod BuildRequest(this IExtendableFluentRestClient client, ILogger logger, RequestName requestName, CallerLocation location, string logMessageTemplate, params object[] logArgs)
+        public static ISelectMethod BuildRequest(this IExtendableFluentRestClient client, ILogger logger, RequestName requestName, string unitOfWork, CallerLocation? location = null, params object[] logArgs)
         {
             Check.IsNotNull(client, nameof(client));
-            logger.WithScope(location).LogDebug(requestName, logMessageTemplate, logArgs);
+            logger.WithScope(location).LogDebug(requestName, unitOfWork, logArgs);
             return client.BuildRequest(requestName);
         }
     }
