@@ -17,7 +17,7 @@ namespace Autodesk.Acc.Client
         /// <param name="value">The value to convert. Can be a string or a DateTime object.</param>
         /// <param name="definition">The custom attribute definition providing the type and constraints.</param>
         /// <returns>The formatted string value for the API, or null if the value is empty or whitespace.</returns>
-        public static object? ConvertToAttributeValue(object? value, CustomAttributeDefinition definition)
+        public static object? ConvertToAttributeValue(this object? value, CustomAttributeDefinition definition)
         {
             // Null, and anything whose invariant string is blank, becomes null instead of an empty
             // value.

@@ -2,8 +2,6 @@ using Autodesk.Acc.Client;
 using Autodesk.Acc.Client.Entities.Objects;
 using Autodesk.DataManagement;
 using Autodesk.DataManagement.Model;
-using Autodesk.Vault.Connector.Common.Configurations;
-using Autodesk.Vault.Connector.Common.DiagnosticsProcessors;
 using Autodesk.Vault.Connector.Common.Extensions;
 using Autodesk.Vault.Connector.Extensibility;
 using Autodesk.Vault.Connector.Extensibility.Models;
@@ -574,7 +572,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
                 projectId,
                 folderUrn,
                 pageNumber: pageNumber,
-                filter: [FilterType.Folders]);
+                filterType: [FilterType.Folders]);
             // Entries without an id are skipped, and names match ignoring case. The first match on
             // the earliest page wins, so "Docs" and "docs" resolve to whichever the service lists
             // first.
@@ -608,7 +606,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
                 projectId,
                 folderUrn,
                 pageNumber: pageNumber,
-                filter: [FilterType.Items]);
+                filterType: [FilterType.Items]);
             // This applies the same rules as the folder search: entries without an id are skipped,
             // case is ignored, and the first match wins.
             var match = folderContents.Items

@@ -38,4 +38,16 @@ internal class AccItem
     /// Custom attribute values for this item.
     /// </summary>
     public List<CustomAttributeValue>? CustomAttributes { get; set; }
+
+    public AccItemVersion? CurrentVersion { get; set; }
+}
+
+/// <summary>
+/// The item's current (tip) version, with the custom attribute values it carries as its metadata.
+/// </summary>
+internal class AccItemVersion
+{
+    public string? Id { get; set; }
+
+    public List<CustomAttributeValue>? Metadata { get; set; }
 }

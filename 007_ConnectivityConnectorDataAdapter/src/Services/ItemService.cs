@@ -168,7 +168,16 @@ internal class ItemService
             VersionId = itemInfo.TipVersionId,
             VersionName = tipVersion?.VersionName,
             StorageUrn = tipVersion?.StorageUrn,
-            WebUrl = itemInfo.WebUrl
+            WebUrl = itemInfo.WebUrl,
+            CurrentVersion = tipVersion?.Id is null ? null : new AccItemVersion
+            {
+                Id = tipVersion.Id,
+                Metadata = (await _client.GetVersionsWithCustomAttributesAsync(new BatchGetCustomAttributesRequest
+                {
+                    ProjectId = projectId,
+                    Urns = [tipVersion.Id]
+                })).FirstOrDefault()?.CustomAttributes
+            }
         };
     }
 
@@ -292,6 +301,75 @@ internal class ItemService
             VersionNumber = hasVersionNumber ? versionNumber : 1,
             StorageUrn = storageInfo.Id,  // storageInfo.Id is the urn
             WebUrl = item.WebUrl
+        };
+    }
+
+    /// <summary>
+    /// Uploads the content into the parent folder (a compound folder id) and makes it the next
+    /// version of the item; the current version's custom attribute values are written to the new
+    /// version when there are any.
+    /// </summary>
+    public async Task<AccItem> CreateSuccessorItemVersion(
+        string projectId,
+        string parentId,
+        string fileName,
+        Stream fileContent,
+        string itemUrn,
+        List<Autodesk.Acc.Client.Entities.Objects.CustomAttributeValue>? metadata)
+    {
+        var (_, folderUrn) = AccUrnHelper.ParseFolderId(parentId);
+
+        // Step 1: Create storage location and upload file
+        var storageInfo = await _storageService.CreateStorageAndUpload(
+            projectId,
+            folderUrn,
+            fileName,
+            fileContent);
+
+        // Step 2: Create the item's next version with storage urn
+        var version = await _client.CreateVersion(new CreateVersionRequest
+        {
+            ProjectId = projectId,
+            ItemId = itemUrn,
+            VersionName = fileName,
+            StorageUrn = storageInfo.Id!
+        });
+
+        if (version == null)
+        {
+            throw new InvalidOperationException($"CreateVersion returned no data for item '{itemUrn}', file '{fileName}'.");
+        }
+
+        // Step 3: Carry the current version's metadata over
+        var carried = metadata?
+            .Where(a => a.Value != null)
+            .Select(a => new Autodesk.Acc.Client.Entities.Objects.CustomAttributeValue { Id = a.Id, Value = a.Value })
+            .ToList();
+        var customAttributes = carried is { Count: > 0 }
+            ? await _client.BatchUpdateVersionCustomAttributesAsync(new BatchUpdateCustomAttributesRequest
+            {
+                ProjectId = projectId,
+                VersionId = version.Id!,
+                Attributes = carried
+            })
+            : null;
+
+        _logger.LogAppEvent(
+            LogLevel.Information,
+            "Created version '{FileName}' of item {ItemId} in project {ProjectId} - VersionId: {VersionId}, StorageUrn: {StorageUrn}",
+            fileName, itemUrn, projectId, version.Id, storageInfo.Id);
+
+        return new AccItem
+        {
+            Id = itemUrn,
+            ItemName = fileName,
+            ParentId = folderUrn,
+            VersionName = fileName,
+            VersionId = version.Id,
+            VersionNumber = version.VersionNumber,
+            StorageUrn = storageInfo.Id,
+            WebUrl = version.WebUrl,
+            CustomAttributes = customAttributes
         };
     }
 }
