@@ -8,19 +8,19 @@ internal static class DataRoutes
 {
     private static JsonObject Relationship(string type, string? id) => new() { ["data"] = new JsonObject { ["type"] = type, ["id"] = id } };
 
-    private static JsonObject Extension(string type) => new() { ["type"] = type, ["version"] = "1.0" };
+    private static JsonObject? Extension(string? type) => type == null ? null : new() { ["type"] = type, ["version"] = "1.0" };
 
     public static JsonObject HubJson(HttpContext c, Hub hub) => new()
     {
         ["type"] = "hubs", ["id"] = hub.Id,
-        ["attributes"] = new JsonObject { ["name"] = hub.Name, ["region"] = hub.Region, ["extension"] = Extension("hubs:autodesk.bim360:Account") },
+        ["attributes"] = new JsonObject { ["name"] = hub.Name, ["region"] = hub.Region },
         ["links"] = new JsonObject { ["self"] = Api.Href(c, $"project/v1/hubs/{hub.Id}") }
     };
 
     public static JsonObject ProjectJson(HttpContext c, Project project) => new()
     {
         ["type"] = "projects", ["id"] = "b." + project.Id,
-        ["attributes"] = new JsonObject { ["name"] = project.Name, ["extension"] = Extension("projects:autodesk.bim360:Project") },
+        ["attributes"] = new JsonObject { ["name"] = project.Name },
         ["links"] = new JsonObject
         {
             ["self"] = Api.Href(c, $"project/v1/hubs/{project.HubId}/projects/b.{project.Id}"),
@@ -34,7 +34,7 @@ internal static class DataRoutes
         ["attributes"] = new JsonObject
         {
             ["name"] = folder.Name, ["displayName"] = folder.Name, ["hidden"] = folder.Hidden,
-            ["lastModifiedTime"] = Api.Time(folder.LastModified), ["extension"] = Extension("folders:autodesk.bim360:Folder")
+            ["lastModifiedTime"] = Api.Time(folder.LastModified), ["extension"] = Extension(folder.ExtensionType)
         },
         ["relationships"] = new JsonObject { ["parent"] = Relationship("folders", folder.ParentId) },
         ["links"] = new JsonObject
@@ -47,7 +47,7 @@ internal static class DataRoutes
     public static JsonObject ItemJson(HttpContext c, Item item) => new()
     {
         ["type"] = "items", ["id"] = item.Id,
-        ["attributes"] = new JsonObject { ["displayName"] = item.DisplayName, ["extension"] = Extension("items:autodesk.bim360:File") },
+        ["attributes"] = new JsonObject { ["displayName"] = item.DisplayName, ["extension"] = Extension(item.ExtensionType) },
         ["relationships"] = new JsonObject
         {
             ["parent"] = Relationship("folders", item.ParentId),
@@ -68,7 +68,7 @@ internal static class DataRoutes
             ["name"] = version.Name, ["displayName"] = version.Name, ["versionNumber"] = version.Number,
             ["createTime"] = Api.Time(version.Created),
             ["storageSize"] = version.StorageUrn != null ? store.Objects.GetValueOrDefault(version.StorageUrn)?.Length : null,
-            ["extension"] = Extension("versions:autodesk.bim360:File")
+            ["extension"] = Extension(version.ExtensionType)
         },
         ["relationships"] = new JsonObject
         {
@@ -91,6 +91,8 @@ internal static class DataRoutes
     }
 
     private static string? Attribute(JsonNode? body, string name) => (string?)body?["data"]?["attributes"]?[name];
+
+    private static string? ExtensionType(JsonNode? node) => (string?)node?["attributes"]?["extension"]?["type"];
 
     private static string? RelationshipId(JsonNode? node, string name) => (string?)node?["relationships"]?[name]?["data"]?["id"];
 
@@ -181,7 +183,7 @@ internal static class DataRoutes
                     .Concat(store.ItemsIn(folder.Id).Select(i => ItemJson(c, i)))
                     .Where(e => types.Length == 0 || types.Contains((string?)e["type"]))
                     .Where(e => ids.Length == 0 || ids.Contains((string?)e["id"]))
-                    .Where(e => extensionTypes.Length == 0 || extensionTypes.Contains((string?)e["attributes"]!["extension"]!["type"]))
+                    .Where(e => extensionTypes.Length == 0 || extensionTypes.Contains((string?)e["attributes"]!["extension"]?["type"]))
                     .Select(e => (JsonNode)e).ToList();
                 return Api.JsonApi(Api.Page(c, entries, 200, $"data/v1/projects/{projectId}/folders/{Uri.EscapeDataString(folderId)}/contents"));
             }
@@ -225,7 +227,7 @@ internal static class DataRoutes
                     return Api.Error(400, "BAD_INPUT", "Bad Request", "A folder name is required.");
                 if (store.Subfolders(parent.Id).Any(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)))
                     return Api.Error(409, "CONFLICT", "Conflict", $"A folder named '{name}' already exists.");
-                return Api.JsonApi(Document(FolderJson(c, store.AddFolder(parent.ProjectId, parent.Id, name))), 201);
+                return Api.JsonApi(Document(FolderJson(c, store.AddFolder(parent.ProjectId, parent.Id, name, extensionType: ExtensionType(body?["data"])))), 201);
             }
         });
 
@@ -278,8 +280,8 @@ internal static class DataRoutes
                 var storage = RelationshipId(included, "storage");
                 if (storage != null && !store.Objects.ContainsKey(storage))
                     return Api.NotFound("storage");
-                var item = store.AddItem(parent.ProjectId, parent.Id, name);
-                var version = store.AddVersion(item, (string?)included?["attributes"]?["name"] ?? name, storage);
+                var item = store.AddItem(parent.ProjectId, parent.Id, name, ExtensionType(body?["data"]));
+                var version = store.AddVersion(item, (string?)included?["attributes"]?["name"] ?? name, storage, ExtensionType(included));
                 return Api.JsonApi(Document(ItemJson(c, item), new JsonArray(VersionJson(c, version, store))), 201);
             }
         });
@@ -328,7 +330,7 @@ internal static class DataRoutes
                     return Api.NotFound("item");
                 if (storage == null || !store.Objects.ContainsKey(storage))
                     return Api.NotFound("storage");
-                var version = store.AddVersion(item, Attribute(body, "name") ?? item.DisplayName, storage);
+                var version = store.AddVersion(item, Attribute(body, "name") ?? item.DisplayName, storage, ExtensionType(body?["data"]));
                 return Api.JsonApi(Document(VersionJson(c, version, store)), 201);
             }
         });

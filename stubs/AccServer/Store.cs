@@ -20,6 +20,8 @@ public class Project
 
 public class Folder
 {
+    /// <summary>The extension type the client created it with.</summary>
+    public string? ExtensionType { get; init; }
     public required string Id { get; init; }
     public required string ProjectId { get; init; }
     public string? ParentId { get; set; }
@@ -31,6 +33,8 @@ public class Folder
 
 public class Item
 {
+    /// <summary>The extension type the client created it with.</summary>
+    public string? ExtensionType { get; init; }
     public required string Id { get; init; }
     public required string Uuid { get; init; }
     public required string ProjectId { get; init; }
@@ -42,6 +46,8 @@ public class Item
 
 public class Version
 {
+    /// <summary>The extension type the client created it with.</summary>
+    public string? ExtensionType { get; init; }
     public required string Id { get; init; }
     public required Item Item { get; init; }
     public required int Number { get; init; }
@@ -105,27 +111,34 @@ public class Store
 
     public Project? FindProject(string projectId) => Projects.FirstOrDefault(p => p.Id == ProjectKey(projectId));
 
-    public Folder AddFolder(string projectId, string? parentId, string name, bool hidden = false)
+    public Folder AddFolder(string projectId, string? parentId, string name, bool hidden = false, string? extensionType = null)
     {
-        var folder = new Folder { Id = "urn:adsk.wipprod:fs.folder:co." + NewId(), ProjectId = projectId, ParentId = parentId, Name = name, Hidden = hidden };
+        var folder = new Folder
+        {
+            Id = "urn:adsk.wipprod:fs.folder:co." + NewId(), ProjectId = projectId, ParentId = parentId, Name = name, Hidden = hidden, ExtensionType = extensionType
+        };
         Folders[folder.Id] = folder;
         return folder;
     }
 
-    public Item AddItem(string projectId, string parentId, string name)
+    public Item AddItem(string projectId, string parentId, string name, string? extensionType)
     {
         var uuid = NewId();
-        var item = new Item { Id = "urn:adsk.wipprod:dm.lineage:" + uuid, Uuid = uuid, ProjectId = projectId, ParentId = parentId, DisplayName = name };
+        var item = new Item
+        {
+            Id = "urn:adsk.wipprod:dm.lineage:" + uuid, Uuid = uuid, ProjectId = projectId, ParentId = parentId, DisplayName = name, ExtensionType = extensionType
+        };
         Items[item.Id] = item;
         return item;
     }
 
-    public Version AddVersion(Item item, string name, string? storageUrn)
+    public Version AddVersion(Item item, string name, string? storageUrn, string? extensionType)
     {
         var number = item.Versions.Count + 1;
         var version = new Version
         {
-            Id = $"urn:adsk.wipprod:fs.file:vf.{item.Uuid}?version={number}", Item = item, Number = number, Name = name, StorageUrn = storageUrn
+            Id = $"urn:adsk.wipprod:fs.file:vf.{item.Uuid}?version={number}", Item = item, Number = number, Name = name, StorageUrn = storageUrn,
+            ExtensionType = extensionType
         };
         item.Versions.Add(version);
         item.DisplayName = name;
