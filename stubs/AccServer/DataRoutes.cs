@@ -152,7 +152,7 @@ internal static class DataRoutes
         {
             lock (store.Lock)
             {
-                var folder = FindFolder(store, projectId, folderId);
+                var folder = store.FindFolder(projectId, folderId);
                 return folder == null ? Api.NotFound("folder") : Api.JsonApi(Document(FolderJson(c, folder)));
             }
         });
@@ -161,7 +161,7 @@ internal static class DataRoutes
         {
             lock (store.Lock)
             {
-                var folder = FindFolder(store, projectId, folderId);
+                var folder = store.FindFolder(projectId, folderId);
                 var parent = folder?.ParentId != null ? store.Folders[folder.ParentId] : null;
                 return parent == null ? Api.NotFound("parent folder") : Api.JsonApi(Document(FolderJson(c, parent)));
             }
@@ -171,7 +171,7 @@ internal static class DataRoutes
         {
             lock (store.Lock)
             {
-                var folder = FindFolder(store, projectId, folderId);
+                var folder = store.FindFolder(projectId, folderId);
                 if (folder == null)
                     return Api.NotFound("folder");
                 var query = c.Request.Query;
@@ -195,7 +195,7 @@ internal static class DataRoutes
         {
             lock (store.Lock)
             {
-                var folder = FindFolder(store, projectId, folderId);
+                var folder = store.FindFolder(projectId, folderId);
                 if (folder == null)
                     return Api.NotFound("folder");
                 var filters = c.Request.Query.Where(q => q.Key.StartsWith("filter[", StringComparison.Ordinal))
@@ -219,7 +219,7 @@ internal static class DataRoutes
             var body = await Api.Body(c);
             lock (store.Lock)
             {
-                var parent = FindFolder(store, projectId, RelationshipId(body?["data"], "parent") ?? "");
+                var parent = store.FindFolder(projectId, RelationshipId(body?["data"], "parent") ?? "");
                 var name = Attribute(body, "name");
                 if (parent == null)
                     return Api.NotFound("parent folder");
@@ -236,11 +236,11 @@ internal static class DataRoutes
             var body = await Api.Body(c);
             lock (store.Lock)
             {
-                var folder = FindFolder(store, projectId, folderId);
+                var folder = store.FindFolder(projectId, folderId);
                 if (folder == null)
                     return Api.NotFound("folder");
                 var newParent = RelationshipId(body?["data"], "parent");
-                if (newParent != null && FindFolder(store, projectId, newParent) == null)
+                if (newParent != null && store.FindFolder(projectId, newParent) == null)
                     return Api.NotFound("parent folder");
                 folder.Name = Attribute(body, "name") ?? folder.Name;
                 folder.Hidden = (bool?)body?["data"]?["attributes"]?["hidden"] ?? folder.Hidden;
@@ -255,7 +255,7 @@ internal static class DataRoutes
             var body = await Api.Body(c);
             lock (store.Lock)
             {
-                if (FindFolder(store, projectId, RelationshipId(body?["data"], "target") ?? "") == null)
+                if (store.FindFolder(projectId, RelationshipId(body?["data"], "target") ?? "") == null)
                     return Api.NotFound("target folder");
                 var urn = $"{Store.ObjectPrefix}{Store.Bucket}/{Guid.NewGuid()}{Path.GetExtension(Attribute(body, "name"))}";
                 store.Objects[urn] = null;
@@ -268,7 +268,7 @@ internal static class DataRoutes
             var body = await Api.Body(c);
             lock (store.Lock)
             {
-                var parent = FindFolder(store, projectId, RelationshipId(body?["data"], "parent") ?? "");
+                var parent = store.FindFolder(projectId, RelationshipId(body?["data"], "parent") ?? "");
                 var name = Attribute(body, "displayName");
                 if (parent == null)
                     return Api.NotFound("parent folder");
@@ -314,7 +314,7 @@ internal static class DataRoutes
         {
             lock (store.Lock)
             {
-                var version = FindVersion(store, projectId, versionId);
+                var version = store.FindVersion(projectId, versionId);
                 return version == null ? Api.NotFound("version") : Api.JsonApi(Document(VersionJson(c, version, store)));
             }
         });
@@ -340,7 +340,7 @@ internal static class DataRoutes
             var body = await Api.Body(c);
             lock (store.Lock)
             {
-                var version = FindVersion(store, projectId, versionId);
+                var version = store.FindVersion(projectId, versionId);
                 if (version == null)
                     return Api.NotFound("version");
                 version.Name = Attribute(body, "name") ?? version.Name;
@@ -388,11 +388,6 @@ internal static class DataRoutes
         });
     }
 
-    private static Folder? FindFolder(Store store, string projectId, string folderId)
-        => store.Folders.GetValueOrDefault(folderId) is { } folder && folder.ProjectId == Store.ProjectKey(projectId) ? folder : null;
-
-    private static Version? FindVersion(Store store, string projectId, string versionId)
-        => store.Versions.GetValueOrDefault(versionId) is { } version && version.Item.ProjectId == Store.ProjectKey(projectId) ? version : null;
 
     private static IResult WithItem(Store store, string projectId, string itemId, Func<Item, IResult> found)
     {

@@ -55,7 +55,7 @@ internal static class DocsRoutes
         {
             lock (store.Lock)
             {
-                if (FindFolder(store, projectId, folderId) is not { } folder)
+                if (store.FindFolder(projectId, folderId) is not { } folder)
                     return Api.Flat(404, "ERR_NOT_FOUND", "Not Found", "The folder was not found.");
                 var all = store.DefinitionsFor(folder);
                 var limit = int.TryParse(c.Request.Query["limit"], out var l) && l > 0 ? l : 200;
@@ -76,7 +76,7 @@ internal static class DocsRoutes
             var values = body?["arrayValues"]?.AsArray().Select(v => (string)v!).ToList() ?? new List<string>();
             lock (store.Lock)
             {
-                if (FindFolder(store, projectId, folderId) is not { } folder)
+                if (store.FindFolder(projectId, folderId) is not { } folder)
                     return Api.Flat(404, "ERR_NOT_FOUND", "Not Found", "The folder was not found.");
                 if (string.IsNullOrWhiteSpace(name) || type is not ("string" or "date" or "array") || (type == "array" && values.Count == 0))
                     return Api.Flat(400, "ERR_BAD_INPUT", "Bad Request", "A name, a type of string, date or array, and values for an array are required.");
@@ -91,7 +91,7 @@ internal static class DocsRoutes
             var urns = (await Api.Body(c))?["urns"]?.AsArray().Select(u => (string)u!).ToList() ?? new List<string>();
             lock (store.Lock)
             {
-                var found = urns.Select(u => FindVersion(store, projectId, u)).Where(v => v != null).Select(v => v!).ToList();
+                var found = urns.Select(u => store.FindVersion(projectId, u)).Where(v => v != null).Select(v => v!).ToList();
                 return Api.Json(Batch(found.Select(v => (JsonNode)new JsonObject
                 {
                     ["urn"] = v.Id, ["itemUrn"] = v.Item.Id, ["name"] = v.Name, ["title"] = v.Name,
@@ -109,7 +109,7 @@ internal static class DocsRoutes
             var updates = (await Api.Body(c))?.AsArray() ?? new JsonArray();
             lock (store.Lock)
             {
-                if (FindVersion(store, projectId, versionId) is not { } version)
+                if (store.FindVersion(projectId, versionId) is not { } version)
                     return Api.Flat(404, "ERR_NOT_FOUND", "Not Found", "The version was not found.");
                 var definitions = store.DefinitionsFor(store.Folders[version.Item.ParentId]);
                 var checkedValues = new List<(AttributeDefinition Definition, string? Value)>();
@@ -230,10 +230,4 @@ internal static class DocsRoutes
     private static (List<string> Ids, List<string> Urns) Lookups(JsonNode? body)
         => (body?["ids"]?.AsArray().Select(i => (string)i!).ToList() ?? new List<string>(),
             body?["urns"]?.AsArray().Select(u => (string)u!).ToList() ?? new List<string>());
-
-    private static Folder? FindFolder(Store store, string projectId, string folderId)
-        => store.Folders.GetValueOrDefault(folderId) is { } folder && folder.ProjectId == Store.ProjectKey(projectId) ? folder : null;
-
-    private static Version? FindVersion(Store store, string projectId, string versionId)
-        => store.Versions.GetValueOrDefault(versionId) is { } version && version.Item.ProjectId == Store.ProjectKey(projectId) ? version : null;
 }

@@ -109,6 +109,12 @@ public class Store
     /// <summary>Projects are known with or without the "b." prefix.</summary>
     public static string ProjectKey(string projectId) => projectId.StartsWith("b.", StringComparison.Ordinal) ? projectId[2..] : projectId;
 
+    public Folder? FindFolder(string projectId, string folderId)
+        => Folders.GetValueOrDefault(folderId) is { } folder && folder.ProjectId == ProjectKey(projectId) ? folder : null;
+
+    public Version? FindVersion(string projectId, string versionId)
+        => Versions.GetValueOrDefault(versionId) is { } version && version.Item.ProjectId == ProjectKey(projectId) ? version : null;
+
     public Project? FindProject(string projectId) => Projects.FirstOrDefault(p => p.Id == ProjectKey(projectId));
 
     public Folder AddFolder(string projectId, string? parentId, string name, bool hidden = false, string? extensionType = null)

@@ -319,26 +319,13 @@ internal class ItemService
     {
         var (_, folderUrn) = AccUrnHelper.ParseFolderId(parentId);
 
-        // Step 1: Create storage location and upload file
-        var storageInfo = await _storageService.CreateStorageAndUpload(
+        // Steps 1 and 2: upload into the folder's storage and make it the item's next version
+        var version = await new VersionService(_client, _logger, _storageService).CreateVersionWithFile(
             projectId,
+            itemUrn,
             folderUrn,
             fileName,
             fileContent);
-
-        // Step 2: Create the item's next version with storage urn
-        var version = await _client.CreateVersion(new CreateVersionRequest
-        {
-            ProjectId = projectId,
-            ItemId = itemUrn,
-            VersionName = fileName,
-            StorageUrn = storageInfo.Id!
-        });
-
-        if (version == null)
-        {
-            throw new InvalidOperationException($"CreateVersion returned no data for item '{itemUrn}', file '{fileName}'.");
-        }
 
         // Step 3: Carry the current version's metadata over
         var carried = metadata?
@@ -354,11 +341,6 @@ internal class ItemService
             })
             : null;
 
-        _logger.LogAppEvent(
-            LogLevel.Information,
-            "Created version '{FileName}' of item {ItemId} in project {ProjectId} - VersionId: {VersionId}, StorageUrn: {StorageUrn}",
-            fileName, itemUrn, projectId, version.Id, storageInfo.Id);
-
         return new AccItem
         {
             Id = itemUrn,
@@ -367,7 +349,7 @@ internal class ItemService
             VersionName = fileName,
             VersionId = version.Id,
             VersionNumber = version.VersionNumber,
-            StorageUrn = storageInfo.Id,
+            StorageUrn = version.StorageUrn,
             WebUrl = version.WebUrl,
             CustomAttributes = customAttributes
         };
