@@ -51,14 +51,12 @@ namespace Autodesk.CustomActions
 					{
 						if (first)
 						{
-							postdata = string.Format("{0}={1}", tag, info);
+							postdata = string.Format("{0}={1}", tag, Uri.EscapeDataString(info));
 							first = false;
 						}
 						else
 						{
-							// The leading space becomes %20 in SendData, so every later field name
-							// starts with an encoded space.
-							postdata += string.Format(" &{0}={1}", tag, info);
+							postdata += string.Format("&{0}={1}", tag, Uri.EscapeDataString(info));
 						}
 					}
 				}
@@ -102,7 +100,7 @@ namespace Autodesk.CustomActions
 			postStream.Close();
 
 			// Get Response. This causes the POST to Execute
-			webrequest.GetResponse();
+			webrequest.GetResponse().Close();
 		}
 
 		/// <summary>

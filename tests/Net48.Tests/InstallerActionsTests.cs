@@ -64,7 +64,7 @@ namespace Net48.Tests
         {
             string request = InstallThroughProxy("<XmlInfo Tag=\"Name\" Info=\"Ann Lee\" Type=\"s\"/><XmlInfo Tag=\"Company\" Info=\"Acme\" Type=\"s\"/>");
 
-            Assert.Equal("POST http://www.product-registration.example/cgi-bin/newform_proc.pl/dmserver_reg HTTP/1.1|name=Ann%20Lee%20&company=Acme", request);
+            Assert.Equal("POST http://www.product-registration.example/cgi-bin/newform_proc.pl/dmserver_reg HTTP/1.1|name=Ann%20Lee&company=Acme", request);
         }
 
         [Fact]
@@ -72,7 +72,7 @@ namespace Net48.Tests
         {
             string request = InstallThroughProxy("<XmlInfo Tag=\"Empty\" Info=\"\" Type=\"s\"/> <XmlInfo Tag=\"Email\" Info=\"a@b.example\"/><XmlInfo Tag=\"Open\" Info=\"x\"");
 
-            Assert.EndsWith("|email=a@b.example", request);
+            Assert.EndsWith("|email=a%40b.example", request);
         }
 
         [Fact]
