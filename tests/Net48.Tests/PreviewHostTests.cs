@@ -50,7 +50,10 @@ namespace Net48.Tests
             string file = NewDwf();
 
             Assert.True(preview.Ping(System.Diagnostics.Process.GetCurrentProcess().Id));
-            preview.EndResize(preview.BeginResize(10, 10, null, null));
+            IAsyncResult resized = null;
+            preview.BeginResize(10, 10, r => resized = r, "state");
+            Assert.Equal("state", resized.AsyncState);
+            preview.EndResize(resized);
             preview.Preview(file, (IntPtr)form.Invoke(new Func<IntPtr>(() => parent.Handle)), 320, 240);
 
             DwfWrapperControl wrapper = (DwfWrapperControl)form.Invoke(new Func<Control>(() => parent.Controls[0].Controls[0]));

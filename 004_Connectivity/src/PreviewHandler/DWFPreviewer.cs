@@ -115,6 +115,7 @@ namespace Connectivity.PreviewHandler
 		{
 			private DwfWrapperControl m_dwfWrapperControl = null;
 			private IDwfWrapperSaveService m_dwfWrapperSaveService = null;
+			private ChannelFactory<IDwfWrapperSaveService> m_dwfWrapperSaveChannelFactory = null;
 			private ServiceHost m_dwfWrapperDirtyServiceHost = null;
 						
 			public override void Load(FileInfo file)
@@ -152,6 +153,12 @@ namespace Connectivity.PreviewHandler
 				// in finally.
 				try
 				{
+					if(this.m_dwfWrapperSaveChannelFactory != null)
+					{
+						this.m_dwfWrapperSaveChannelFactory.Abort();
+						this.m_dwfWrapperSaveChannelFactory = null;
+					}
+
 					if(this.m_dwfWrapperDirtyServiceHost != null)
 					{
 						// Abort drops open channels at once, so the following Close does not wait
@@ -193,10 +200,10 @@ namespace Connectivity.PreviewHandler
 					}
 
 					int v = 0;
-					// The key is opened writable. A missing key, missing value, non-numeric value
-					// or lack of write access throws, and the method returns false.
+					// The key is opened read-only. A missing key, missing value or non-numeric value
+					// throws, and the method returns false.
 					using (RegistryKey keyCLSID = Registry.ClassesRoot.OpenSubKey(@"Wow6432Node\CLSID")) {
-						using (RegistryKey keyType = keyCLSID.OpenSubKey( "{C8BAF476-BC90-46ED-AB88-C1C066784DF2}", true)) {
+						using (RegistryKey keyType = keyCLSID.OpenSubKey( "{C8BAF476-BC90-46ED-AB88-C1C066784DF2}")) {
 							v = int.Parse(keyType.GetValue("AllowEdit").ToString());
 						}
 					}
@@ -278,6 +285,7 @@ namespace Connectivity.PreviewHandler
 					NetNamedPipeBinding wcfBinding = new NetNamedPipeBinding();
 					EndpointAddress wcfEndpointAddress = new EndpointAddress(endpointAddress);
 					ChannelFactory<IDwfWrapperSaveService> wcfChannelFactory = new ChannelFactory<IDwfWrapperSaveService>(wcfBinding);
+					this.m_dwfWrapperSaveChannelFactory = wcfChannelFactory;
 					
 					// CreateChannel does not connect. A missing listener only shows up at the
 					// first call, inside the handlers' catch blocks.

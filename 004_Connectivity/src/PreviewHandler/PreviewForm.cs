@@ -62,9 +62,9 @@ namespace Connectivity.PreviewHandler
 		}
 
 		/// <summary>
-		/// Starts resizing the preview and returns an already completed result.
+		/// Starts resizing the preview, hands the callback an already completed result and returns it.
 		/// </summary>
-		/// <returns>An IAsyncResult that is always completed.</returns>
+		/// <returns>An IAsyncResult that is always completed and carries the caller's state.</returns>
 		IAsyncResult IDwfPreviewService.BeginResize(int width, int height, AsyncCallback callback, object asyncState)
 		{
 			// BeginInvoke posts the resize without waiting for it, and the result returned is
@@ -78,7 +78,10 @@ namespace Connectivity.PreviewHandler
 				this.ResizePreview(width, height);
 			}
 
-			return EmptyAsyncResult.Empty;
+			IAsyncResult result = new EmptyAsyncResult(asyncState);
+			if (callback != null)
+				callback(result);
+			return result;
 		}
 
 		void IDwfPreviewService.EndResize(IAsyncResult ar)
@@ -351,11 +354,16 @@ namespace Connectivity.PreviewHandler
 		/// </summary>
 		private class EmptyAsyncResult : IAsyncResult
 		{
-			public static readonly EmptyAsyncResult Empty = new EmptyAsyncResult();
+			private readonly object asyncState;
+
+			public EmptyAsyncResult(object asyncState)
+			{
+				this.asyncState = asyncState;
+			}
 
 			public object AsyncState
 			{
-				get { return null; }
+				get { return this.asyncState; }
 			}
 
 			public System.Threading.WaitHandle AsyncWaitHandle

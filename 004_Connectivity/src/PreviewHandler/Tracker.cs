@@ -114,15 +114,18 @@ namespace Connectivity.PreviewHandler
 			// a plot is counted.
 			if (GetGuiResources(host.Handle, 0) > MAX_GDI_QUOTA || 0 == this.m_callerHandleToProcessId.Count)
 			{
-				if( 0 == m_plotCount)
+				lock (m_resourceLock)
 				{
-					int processId = host.Id;
-					foreach (Process p in Process.GetProcesses())
+					if( 0 == m_plotCount)
 					{
-						if (p.Id == processId)
+						int processId = host.Id;
+						foreach (Process p in Process.GetProcesses())
 						{
-							p.Kill(); // completely blow away the whole process.  This is the ONLY way to ensure no memory leaks.
-							break;
+							if (p.Id == processId)
+							{
+								p.Kill(); // completely blow away the whole process.  This is the ONLY way to ensure no memory leaks.
+								break;
+							}
 						}
 					}
 				}
