@@ -57,11 +57,9 @@ namespace Autodesk.Acc.Client
                 JArray errors = json["errors"] as JArray;
                 // Only the first entry is reported; any further errors are dropped from the
                 // message.
-                if (errors != null && errors.Count > 0)
+                // A first entry that is not an object leaves the body to the fallbacks below.
+                if (errors != null && errors.Count > 0 && errors[0] is JObject firstError)
                 {
-                    // This cast throws if the first entry is not an object, and that exception is
-                    // not caught here.
-                    JObject firstError = (JObject)errors[0];
                     string code = firstError.Value<string>("code");
                     string title = firstError.Value<string>("title");
                     string detail = firstError.Value<string>("detail");

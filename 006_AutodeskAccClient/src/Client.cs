@@ -201,10 +201,16 @@ internal class Client : IClient
     {
         cancellationToken.ThrowIfCancellationRequested();
 
-        var result = await RunDmAsync(ct => _dataManagementClient.GetHubProjectsAsync(
-                request.HubId, null, null, null, 0, 200, null, true).WaitAsync(ct), cancellationToken);
+        var projects = new List<ProjectInfo>();
+        for (var pageNumber = 0; ; pageNumber++)
+        {
+            var result = await RunDmAsync(ct => _dataManagementClient.GetHubProjectsAsync(
+                    request.HubId, null, null, null, pageNumber, 200, null, true).WaitAsync(ct), cancellationToken);
 
-        return ProjectInfo.FromList(result);
+            projects.AddRange(ProjectInfo.FromList(result));
+            if (result?.Links?.Next == null)
+                return projects;
+        }
     }
 
     /// <summary>
@@ -415,7 +421,7 @@ internal class Client : IClient
                 Attributes = new ModifyFolderPayloadDataAttributes
                 {
                     Name = request.Name,
-                    Hidden = request.Hidden ?? false
+                    Hidden = request.Hidden
                 }
             }
         };
@@ -840,6 +846,7 @@ internal class Client : IClient
         var bufferedStream = new MemoryStream();
         // The whole source is held in memory, so peak memory grows with file size. A 200 MB upload
         // needs a 200 MB buffer.
+        Task<ObjectDetails>? upload = null;
         try
         {
             // Copying happens outside the OSS gate, so slow reads of the source do not hold a
@@ -850,21 +857,25 @@ internal class Client : IClient
             // this the upload would read zero bytes.
             bufferedStream.Position = 0;
 
-            var result = await RunOssAsync(ct => _ossClient.UploadObjectAsync(
+            var result = await RunOssAsync(ct => (upload = _ossClient.UploadObjectAsync(
                 storageInfo.BucketKey,
                 storageInfo.ObjectKey,
                 bufferedStream,
                 default,
                 ossPublicAuth: "",
-                progress: null).WaitAsync(ct), cancellationToken);
+                progress: null)).WaitAsync(ct), cancellationToken);
 
             _logger.LogInformation("Uploaded object to OSS - ObjectId: {ObjectId}, Size: {Size} bytes",
                 result.ObjectId, streamLength);
         }
         finally
         {
-            // The buffer is disposed whether the upload succeeds, fails or is cancelled.
-            bufferedStream.Dispose();
+            // The buffer is disposed whether the upload succeeds, fails or is cancelled; an upload
+            // still running after a cancel keeps it until that upload ends.
+            if (upload == null || upload.IsCompleted)
+                bufferedStream.Dispose();
+            else
+                _ = upload.ContinueWith(_ => bufferedStream.Dispose(), TaskScheduler.Default);
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using System.Text.Json.Nodes;
 using Autodesk.Acc.Client;
 using Autodesk.Acc.Client.Entities.Objects;
 using Autodesk.Acc.Client.Entities.Requests;
@@ -55,6 +56,31 @@ public class ClientJobTests(AccServerFixture server)
     }
 
     [Fact]
+    public async Task Projects_are_listed_across_every_page()
+    {
+        var seed = Path.GetTempFileName();
+        var projects = Enumerable.Range(0, 201).Select(i => new JsonObject { ["id"] = $"b.p{i}", ["name"] = $"P{i}", ["topFolders"] = new JsonArray() });
+        System.IO.File.WriteAllText(seed, new JsonObject { ["hubs"] = new JsonArray(new JsonObject
+        {
+            ["id"] = "b.h", ["name"] = "Large", ["projects"] = new JsonArray(projects.ToArray())
+        }) }.ToJsonString());
+        var large = AccServer.AccServerHost.Create(["--urls", "https://127.0.0.1:0", "--Seed", seed]);
+        await large.StartAsync();
+        try
+        {
+            Environment.SetEnvironmentVariable("APS_BASE_ADDRESS", AccServer.AccServerHost.Address(large));
+            using var client = server.CreateClient();
+            Environment.SetEnvironmentVariable("APS_BASE_ADDRESS", server.Address.ToString());
+
+            Assert.Equal(201, (await client.GetProjects(new GetProjectsRequest { HubId = "b.h" })).Select(p => p.Id).Distinct().Count());
+        }
+        finally
+        {
+            await large.StopAsync();
+        }
+    }
+
+    [Fact]
     public async Task Folders_are_created_read_patched_listed_by_page_and_filter_and_searched()
     {
         using var client = server.CreateClient();
@@ -80,6 +106,9 @@ public class ClientJobTests(AccServerFixture server)
         });
         Assert.Equal(item.TipVersionId, found.Versions.Single().Id);
         Assert.Equal(item.Id, found.Items.Single().Id);
+
+        await client.PatchFolder(new PatchFolderRequest { ProjectId = projectId, FolderId = child.Id, Hidden = true });
+        Assert.True((await client.PatchFolder(new PatchFolderRequest { ProjectId = projectId, FolderId = child.Id, Name = "Old drawings" })).Hidden);
     }
 
     [Fact]
