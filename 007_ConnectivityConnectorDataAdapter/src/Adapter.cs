@@ -856,7 +856,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         // Definitions are cached per folder id only, so the project id of the first caller for a
         // folder decides what is loaded. Lazy with ExecutionAndPublication makes concurrent
         // callers for the same folder share one load instead of each calling the service. A
-        // faulted load stays cached, so later calls for that folder rethrow the same failure.
+        // faulted load is dropped from the cache, so a later call for that folder loads again.
         var lazyTask = _customAttributeDefinitionsByFolderUrn.GetOrAdd(folderId, _ =>
             new Lazy<Task<ReadOnlyDictionary<string, CustomAttributeDefinition>>>(
                 () => LoadCustomAttributeDefinitionsAsync(projectId, folderId),
@@ -864,7 +864,15 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
 
         // ConfigureAwait(false) is used throughout the definition path, so continuations need no
         // captured context.
-        return await lazyTask.Value.ConfigureAwait(false);
+        try
+        {
+            return await lazyTask.Value.ConfigureAwait(false);
+        }
+        catch
+        {
+            _customAttributeDefinitionsByFolderUrn.TryRemove(KeyValuePair.Create(folderId, lazyTask));
+            throw;
+        }
     }
 
     private async Task<ReadOnlyDictionary<string, CustomAttributeDefinition>> LoadCustomAttributeDefinitionsAsync(string projectId, string folderId)

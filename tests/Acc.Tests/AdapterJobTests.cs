@@ -64,6 +64,9 @@ public class AdapterJobTests(AccServerFixture server)
         {
             ProjectId = projectId, FolderId = folderId.Split('|')[1], Name = "Phase", Type = "array", ArrayValues = ["Design", "Build"]
         });
+        ApsTokenContainer.Instance.AccessToken = "";
+        await Assert.ThrowsAsync<AccException>(() => ((Adapter)adapter).GetCustomAttributeDefinitionsByNameAsync(projectId, folderId.Split('|')[1]));
+        ApsTokenContainer.Instance.AccessToken = "host-token";
 
         var created = await adapter.CreateFile(folderId, new File
         {

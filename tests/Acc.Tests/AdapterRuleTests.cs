@@ -1,10 +1,14 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
 using Autodesk.Acc.Client;
+using Autodesk.Acc.Client.Entities.CustomAttributes;
 using Autodesk.Acc.Client.Entities.Objects;
+using Autodesk.Acc.Client.Entities.Requests;
 using Autodesk.Http;
 using Autodesk.Http.Pipeline;
 using Connectivity.Connector.DataAdapter.Acc;
+using Connectivity.Connector.DataAdapter.Acc.Services;
 using Connectivity.Connector.DataAdapter.Acc.Utils;
 using Microsoft.Extensions.Configuration;
 
@@ -68,6 +72,34 @@ public class AdapterRuleTests
         var oss = options.Oss;
         Assert.Equal((8, 6000, 0, false), (oss.MaxParallelization, oss.MaxQueuingActions, oss.Retry.MaxRetryAttempts, oss.Retry.RespectRetryAfterHeader));
         Assert.Equal((1.5, 60.0, 2.0), (oss.Retry.InitialDelaySeconds, oss.Retry.MaxDelaySeconds, oss.Retry.BackoffMultiplier));
+    }
+
+    [Fact]
+    public async Task Definition_paging_stops_at_an_empty_page_short_of_the_reported_total()
+    {
+        var client = DispatchProxy.Create<IClient, DefinitionPages>();
+
+        var definitions = await new CustomAttributeService(client, new ListLoggerProvider()).GetCustomAttributeDefinitionsAsync("p", "f", 2);
+
+        Assert.Equal(["d0", "d1", "d2"], definitions.Select(d => d.Name));
+    }
+
+    /// <summary>A service holding three definitions that reports four.</summary>
+    public class DefinitionPages : DispatchProxy
+    {
+        private int _calls;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            var request = (GetCustomAttributeDefinitionsRequest)args![0]!;
+            Assert.True(++_calls < 10);
+            return Task.FromResult(new GetCustomAttributeDefinitionsResponse
+            {
+                Pagination = new PaginationInfo { TotalResults = 4 },
+                Results = Enumerable.Range(request.Offset!.Value, Math.Clamp(3 - request.Offset.Value, 0, request.Limit!.Value))
+                    .Select(i => new CustomAttributeDefinition { Name = $"d{i}" }).ToList()
+            });
+        }
     }
 
     private sealed class Context(string requestName) : IRestClientContext

@@ -53,7 +53,7 @@ internal class CustomAttributeService
         var offset = 0;
 
         // Offset-based paging; the loop stops once the accumulated count reaches the reported
-        // total, or when the response has no pagination block.
+        // total, when a page comes back empty, or when the response has no pagination block.
         while (true)
         {
             var request = new GetCustomAttributeDefinitionsRequest
@@ -66,18 +66,15 @@ internal class CustomAttributeService
 
             var response = await _client.GetCustomAttributeDefinitionsAsync(request);
 
-            // If the server returns an empty page while the total is still higher, nothing ends
-            // the loop apart from the pagination check, so it keeps requesting at growing offsets.
             allDefinitions.AddRange(response.Results);
 
-            if (response.Pagination is null || allDefinitions.Count >= response.Pagination.TotalResults)
+            if (response.Pagination is null || response.Results.Count == 0 || allDefinitions.Count >= response.Pagination.TotalResults)
             {
                 break;
             }
 
-            // The offset advances by the requested page size, not by the number of rows returned;
-            // a server that returns short pages would make the loop skip rows.
-            offset += pageSize;
+            // The offset advances by the number of rows returned, so short pages skip no rows.
+            offset += response.Results.Count;
         }
 
         _logger.LogAppEvent(
