@@ -46,23 +46,22 @@ namespace UpdateConfigFile
                 {
                     foreach (string filePath in filePaths)
                     {
+                        string _filePath = filePath;
+                        // A path that is not rooted, or rooted only by a slash with no drive
+                        // or share (such as "\lib\a.dll"), is resolved against the tool's own
+                        // base directory, both to check that it exists and to load it.
+                        if (!Path.IsPathRooted(filePath) || string.IsNullOrEmpty(Path.GetPathRoot(filePath).Trim(new char[] { '\\', '/' })))
+                        {
+                            _filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath);
+                        }
                         // A missing file gets one 5-second wait before the tool decides it is
                         // absent.
-                        if (!File.Exists(filePath))
+                        if (!File.Exists(_filePath))
                         {
                             Thread.Sleep(5000);
                         }
-                        if (File.Exists(filePath))
+                        if (File.Exists(_filePath))
                         {
-
-                            string _filePath = filePath;
-                            // A path that is not rooted, or rooted only by a slash with no drive
-                            // or share (such as "\lib\a.dll"), is resolved against the tool's own
-                            // base directory.
-                            if (!Path.IsPathRooted(filePath) || string.IsNullOrEmpty(Path.GetPathRoot(filePath).Trim(new char[] { '\\', '/' })))
-                            {
-                                _filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, filePath);
-                            }
                             Nodes node = GetAssemblyInfo(_filePath);
                             AddNode(configFilePath, xpath, NewNameSpace, node);
                         }
@@ -71,7 +70,7 @@ namespace UpdateConfigFile
                             // The assembly name is the file name without its directory and last
                             // extension. For example, "bin\Foo.Bar.dll" gives "Foo.Bar". A name
                             // with no dot makes Substring throw, and the outer catch reports it.
-                            string tempPath = filePath.Substring(filePath.LastIndexOf(@"\") + 1);
+                            string tempPath = filePath.Substring(filePath.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                             string nodeInfo = tempPath.Substring(0, tempPath.LastIndexOf("."));
                             RemoveNode(configFilePath, xpath, NewNameSpace, nodeInfo);
                         }
@@ -80,7 +79,7 @@ namespace UpdateConfigFile
                 }
             }
             catch (Exception ex)
-            { Console.WriteLine(ex.ToString()); }
+            { Console.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
 
 
         }
@@ -101,6 +100,7 @@ namespace UpdateConfigFile
             if (node == null)
             {
                 Console.WriteLine("{0} not exist", xpath);
+                Environment.ExitCode = 1;
             }
             string nodeIdentityXPath = xpath + @"/asm1:dependentAssembly" + string.Format(@"/asm1:assemblyIdentity[@name='{0}']", nodeInfo);
             XmlNode assemblyIdentityNode = doc.SelectSingleNode(nodeIdentityXPath, manager);
@@ -126,6 +126,8 @@ namespace UpdateConfigFile
             if (node == null)
             {
                 Console.WriteLine("{0} not exist", xpath);
+                Environment.ExitCode = 1;
+                return;
             }
             string nodeIdentityXPath = xpath + @"/asm1:dependentAssembly" + string.Format(@"/asm1:assemblyIdentity[@name='{0}']", nodeInfo.Name);
             XmlNode assemblyIdentityNode = doc.SelectSingleNode(nodeIdentityXPath, manager);
@@ -242,6 +244,7 @@ namespace UpdateConfigFile
             else
             {
                 Console.WriteLine("{0} element not found.", xpath);
+                Environment.ExitCode = 1;
             }
         }
 

@@ -59,6 +59,19 @@ namespace Net48.Tests
 
             doc = Run(config, Binding, AsmNs, @"gone\" + name + ".dll");
             Assert.Null(doc.SelectSingleNode(redirect, ns));
+
+            // A relative path is the tool's own folder's, whatever the working directory.
+            string workingDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try
+            {
+                doc = Run(config, Binding, AsmNs, Path.GetFileName(assembly.Location));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(workingDirectory);
+            }
+            Assert.NotNull(doc.SelectSingleNode(redirect, ns));
         }
     }
 }
