@@ -59,6 +59,7 @@ namespace CSharpCustomActions
         public static ActionResult DeleteATCWebSite(Session session)
         {
             session.Log("Executing DeleteATCWebSite");
+            DirectoryEntry iisRoot = null;
 
             try
             {
@@ -66,7 +67,7 @@ namespace CSharpCustomActions
                 session.Log(string.Format("session.CustomActionData() is {0}", session.CustomActionData.ToString()));
                 session.Log(string.Format("Extracted Property IISWEBSITENAME value is {0}", WebSiteName));
 
-                DirectoryEntry iisRoot = new DirectoryEntry("IIS://Localhost/W3SVC");
+                iisRoot = new DirectoryEntry("IIS://Localhost/W3SVC");
 
                 if (iisRoot.SchemaClassName.ToString().EndsWith("Service"))
                 {
@@ -93,6 +94,7 @@ namespace CSharpCustomActions
                             // is deleted.
                             break;
                         }
+                        site.Dispose();
                     }
                 }
             }
@@ -100,6 +102,11 @@ namespace CSharpCustomActions
             {
                 session.Log("Failed in DeleteSite with the following exception:");
                 session.Log(ex.Message);
+            }
+            finally
+            {
+                if (iisRoot != null)
+                    iisRoot.Dispose();
             }
 
             // Always reports success so that a failed site removal never fails the uninstall.
@@ -117,9 +124,10 @@ namespace CSharpCustomActions
                 WebSiteName = "Default Web Site";
             }
 
+            DirectoryEntry entry = null;
             try
             {
-                DirectoryEntry entry = new DirectoryEntry("IIS://LocalHost/W3SVC");
+                entry = new DirectoryEntry("IIS://LocalHost/W3SVC");
                 string AdspPath = entry.SchemaClassName.ToString();
                 session.Log(string.Format("DE.SchemaClassName is: {0}", AdspPath));
                 // Children are only searched when the entry really is the web service object.
@@ -137,6 +145,7 @@ namespace CSharpCustomActions
                             // path. If no site matches, null is returned instead.
                             return e.Name;
                         }
+                        e.Dispose();
                     }
                 }
             }
@@ -144,6 +153,11 @@ namespace CSharpCustomActions
             {
                 session.Log(string.Format("Exception occured while executing function GetIISWebSiteByName: {0}", ex.Message.ToString()));
                 return null;
+            }
+            finally
+            {
+                if (entry != null)
+                    entry.Dispose();
             }
 
             return null;
