@@ -313,8 +313,8 @@ internal class Client : IClient
                     Name = request.FolderName,
                     Extension = new FolderPayloadDataAttributesExtension
                     {
-                        Type = "folders:autodesk.bim360:Folder",
-                        VarVersion = "1.0"
+                        Type = Constants.ExtensionTypes.Folder,
+                        VarVersion = Constants.ExtensionVersion
                     }
                 },
                 Relationships = new FolderPayloadDataRelationships
@@ -494,8 +494,8 @@ internal class Client : IClient
                     DisplayName = request.ItemName,
                     Extension = new ItemPayloadDataAttributesExtension
                     {
-                        Type = "items:autodesk.bim360:File",
-                        VarVersion = "1.0"
+                        Type = Constants.ExtensionTypes.FileItem,
+                        VarVersion = Constants.ExtensionVersion
                     }
                 },
                 Relationships = new ItemPayloadDataRelationships
@@ -505,7 +505,7 @@ internal class Client : IClient
                         Data = new ItemPayloadDataRelationshipsTipData
                         {
                             Type = TypeVersion.Versions,
-                            Id = "1"
+                            Id = Constants.FirstVersionReferenceId
                         }
                     },
                     Parent = new ItemPayloadDataRelationshipsParent
@@ -527,17 +527,17 @@ internal class Client : IClient
             {
                 new ItemPayloadIncluded
                 {
-                    // This id must equal the tip id "1" above. Changing one without the other
+                    // This id must equal the tip id above. Changing one without the other
                     // breaks the link between item and initial version.
                     Type = TypeVersion.Versions,
-                    Id = "1",
+                    Id = Constants.FirstVersionReferenceId,
                     Attributes = new ItemPayloadIncludedAttributes
                     {
                         Name = request.ItemName,
                         Extension = new ItemPayloadIncludedAttributesExtension
                         {
-                            Type = "versions:autodesk.bim360:File",
-                            VarVersion = "1.0"
+                            Type = Constants.ExtensionTypes.FileVersion,
+                            VarVersion = Constants.ExtensionVersion
                         }
                     },
                     Relationships = new ItemPayloadIncludedRelationships
@@ -700,8 +700,8 @@ internal class Client : IClient
                     Name = request.VersionName,
                     Extension = new VersionPayloadDataAttributesExtension
                     {
-                        Type = "versions:autodesk.bim360:File",
-                        VarVersion = "1.0"
+                        Type = Constants.ExtensionTypes.FileVersion,
+                        VarVersion = Constants.ExtensionVersion
                     }
                 },
                 Relationships = new VersionPayloadDataRelationships
@@ -939,12 +939,12 @@ internal class Client : IClient
                 RequestName.GetCustomAttributeDefinitions,
                 unitOfWork: $"Getting custom attribute definitions for folder {request.FolderId}")
             .GET
-            .AddPathFragment("bim360/docs/v1")
+            .AddPathFragment(Constants.PathSegments.Bim360DocsV1)
             .AddPathFragment($"projects/{request.ProjectId}")
             .AddPathFragment($"folders/{encodedFolderId}")
-            .AddPathFragment("custom-attribute-definitions")
-            .QueryItem("limit", request.Limit ?? 200)
-            .QueryItem("offset", request.Offset ?? 0)
+            .AddPathFragment(Constants.CustomAttributeDefinitions)
+            .QueryItem(Constants.QueryParameterNames.Limit, request.Limit ?? 200)
+            .QueryItem(Constants.QueryParameterNames.Offset, request.Offset ?? 0)
             .SendingNoBody
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -983,10 +983,10 @@ internal class Client : IClient
                 RequestName.CreateCustomAttributeDefinition,
                 unitOfWork: $"Creating custom attribute definition '{request.Name}' for folder {request.FolderId}")
             .POST
-            .AddPathFragment("bim360/docs/v1")
+            .AddPathFragment(Constants.PathSegments.Bim360DocsV1)
             .AddPathFragment($"projects/{request.ProjectId}")
             .AddPathFragment($"folders/{encodedFolderId}")
-            .AddPathFragment("custom-attribute-definitions")
+            .AddPathFragment(Constants.CustomAttributeDefinitions)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1017,9 +1017,9 @@ internal class Client : IClient
                 unitOfWork:
                 $"Batch getting {request.Urns.Count} versions for project {request.ProjectId}")
             .POST
-            .AddPathFragment("bim360/docs/v1")
+            .AddPathFragment(Constants.PathSegments.Bim360DocsV1)
             .AddPathFragment($"projects/{request.ProjectId}")
-            .AddPathFragment("versions:batch-get")
+            .AddPathFragment(Constants.PathSegments.VersionsBatchGet)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1065,10 +1065,10 @@ internal class Client : IClient
                 unitOfWork:
                 $"Batch updating {request.Attributes.Count} custom attributes for version {request.VersionId}")
             .POST
-            .AddPathFragment("bim360/docs/v1")
+            .AddPathFragment(Constants.PathSegments.Bim360DocsV1)
             .AddPathFragment($"projects/{request.ProjectId}")
             .AddPathFragment($"versions/{encodedVersionId}")
-            .AddPathFragment("custom-attributes:batch-update")
+            .AddPathFragment(Constants.PathSegments.CustomAttributesBatchUpdate)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1112,9 +1112,9 @@ internal class Client : IClient
                 unitOfWork:
                 $"Batch getting extended properties for {request.Data.Count} URNs in project {request.ProjectId}")
             .POST
-            .AddPathFragment("dm/v3")
+            .AddPathFragment(Constants.PathSegments.DmV3)
             .AddPathFragment($"projects/{projectId}")
-            .AddPathFragment("extended-properties:batch-get")
+            .AddPathFragment(Constants.PathSegments.ExtendedPropertiesBatchGet)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1150,10 +1150,10 @@ internal class Client : IClient
                 unitOfWork:
                 $"Setting extended properties for document {request.DocumentUrn} in project {request.ProjectId}")
             .POST
-            .AddPathFragment("dm/v3")
+            .AddPathFragment(Constants.PathSegments.DmV3)
             .AddPathFragment($"projects/{projectId}")
             .AddPathFragment($"documents/{encodedDocumentUrn}")
-            .AddPathFragment("extended-properties")
+            .AddPathFragment(Constants.PathSegments.ExtendedProperties)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1181,10 +1181,10 @@ internal class Client : IClient
                 unitOfWork:
                 $"Setting extended properties for folder {request.FolderUrn} in project {request.ProjectId}")
             .POST
-            .AddPathFragment("dm/v3")
+            .AddPathFragment(Constants.PathSegments.DmV3)
             .AddPathFragment($"projects/{projectId}")
             .AddPathFragment($"folders/{encodedFolderUrn}")
-            .AddPathFragment("extended-properties")
+            .AddPathFragment(Constants.PathSegments.ExtendedProperties)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1214,9 +1214,9 @@ internal class Client : IClient
                 RequestName.BatchGetDocuments,
                 unitOfWork: $"Batch getting {count} documents in project {request.ProjectId}")
             .POST
-            .AddPathFragment("dm/v3")
+            .AddPathFragment(Constants.PathSegments.DmV3)
             .AddPathFragment($"projects/{projectId}")
-            .AddPathFragment("documents:batch-get")
+            .AddPathFragment(Constants.PathSegments.DocumentsBatchGet)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())
@@ -1249,9 +1249,9 @@ internal class Client : IClient
                 RequestName.BatchGetFolders,
                 unitOfWork: $"Batch getting {count} folders in project {request.ProjectId}")
             .POST
-            .AddPathFragment("dm/v3")
+            .AddPathFragment(Constants.PathSegments.DmV3)
             .AddPathFragment($"projects/{projectId}")
-            .AddPathFragment("folders:batch-get")
+            .AddPathFragment(Constants.PathSegments.FoldersBatchGet)
             .SendingJsonPayload(content)
             .WithDefaultAccOptions(request)
             .WithExceptionOnFailure(new AccExceptionMarshaller())

@@ -22,10 +22,9 @@ namespace Autodesk.Acc.Client.Utils
 
         protected override async Task MarshalAsync(Http.Fluent.JsonResponse<T> output, HttpResponseMessage input, System.Threading.CancellationToken ct)
         {
-            Http.Fluent.JsonResponse<T> jsonResponse = output;
             // The whole body is deserialised into T; an empty body yields whatever ReadAsAsync
             // returns for it.
-            jsonResponse.Body = await input.Content.ReadAsAsync<T>(_serializerSettings).ConfigureAwait(false);
+            output.Body = await input.Content.ReadAsAsync<T>(_serializerSettings).ConfigureAwait(false);
         }
     }
 }

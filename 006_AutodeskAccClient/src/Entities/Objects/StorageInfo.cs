@@ -1,4 +1,5 @@
 using System;
+using Autodesk.Acc.Client.Utils;
 
 namespace Autodesk.Acc.Client.Entities.Objects
 {
@@ -48,10 +49,10 @@ namespace Autodesk.Acc.Client.Entities.Objects
         {
             // The prefix comparison is ordinal and case-sensitive; any other id leaves both keys
             // null.
-            if (string.IsNullOrEmpty(info.Id) || !info.Id.StartsWith("urn:adsk.objects:os.object:", StringComparison.Ordinal))
+            if (string.IsNullOrEmpty(info.Id) || !info.Id.StartsWith(Constants.OssPrefix, StringComparison.Ordinal))
                 return;
 
-            var objectIdSpan = info.Id.AsSpan("urn:adsk.objects:os.object:".Length);
+            var objectIdSpan = info.Id.AsSpan(Constants.OssPrefix.Length);
             var slash = objectIdSpan.IndexOf('/');
             // A URN with no slash, or with an empty bucket (slash at index 0), leaves both keys
             // null.
