@@ -159,7 +159,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         catch (HttpRequestException ex) when (IsForbiddenException(ex))
         {
             throw new AdapterException(
-                "You do not have permission to upload files to the Forma destination.", ex);
+                Constants.ErrorMessages.CreateFileNoPermission, ex);
         }
         catch (HttpRequestException ex)
         {
@@ -222,7 +222,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
             catch (HttpRequestException ex) when (IsForbiddenException(ex))
             {
                 throw new AdapterException(
-                    "You do not have permission to upload files to the Forma destination.", ex);
+                    Constants.ErrorMessages.CreateFileNoPermission, ex);
             }
             catch (HttpRequestException ex)
             {
@@ -364,7 +364,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         catch (HttpRequestException ex) when (IsForbiddenException(ex))
         {
             throw new AdapterException(
-                "You do not have permission to upload files to the Forma destination.", ex);
+                Constants.ErrorMessages.CreateFileNoPermission, ex);
         }
         catch (HttpRequestException ex)
         {
@@ -485,7 +485,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         catch (HttpRequestException ex) when (IsForbiddenException(ex))
         {
             throw new AdapterException(
-                "You do not have permission to create folders in the Forma destination.", ex);
+                Constants.ErrorMessages.CreateFolderNoPermission, ex);
         }
         catch (HttpRequestException ex)
         {
@@ -640,9 +640,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
             [
                 new Property
                 {
-                    Key = "FolderName",
+                    Key = Constants.SystemPropertyKeys.FolderName,
                     Value = folder.Name,
-                    Type = "System"
+                    Type = Constants.PropertyTypes.System
                 }
             ]
         };
@@ -668,9 +668,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             new()
             {
-                Key = "ItemName",
+                Key = Constants.SystemPropertyKeys.ItemName,
                 Value = accItem.ItemName,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             }
         };
 
@@ -678,9 +678,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "VersionName",
+                Key = Constants.SystemPropertyKeys.VersionName,
                 Value = accItem.VersionName,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -688,9 +688,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "StorageUrn",
+                Key = Constants.SystemPropertyKeys.StorageUrn,
                 Value = accItem.StorageUrn,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -698,9 +698,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "WebUrl",
+                Key = Constants.SystemPropertyKeys.WebUrl,
                 Value = accItem.WebUrl,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -725,7 +725,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             Key = key,
             Value = value,
-            Type = "ExtendedProperty"
+            Type = Constants.PropertyTypes.ExtendedProperty
         });
     }
 
@@ -735,9 +735,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             new()
             {
-                Key = "ItemName",
+                Key = Constants.SystemPropertyKeys.ItemName,
                 Value = accItem.ItemName,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             }
         };
 
@@ -745,9 +745,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "VersionName",
+                Key = Constants.SystemPropertyKeys.VersionName,
                 Value = accItem.VersionName,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -755,9 +755,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "StorageUrn",
+                Key = Constants.SystemPropertyKeys.StorageUrn,
                 Value = accItem.StorageUrn,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -765,9 +765,9 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             properties.Add(new Property
             {
-                Key = "WebUrl",
+                Key = Constants.SystemPropertyKeys.WebUrl,
                 Value = accItem.WebUrl,
-                Type = "System"
+                Type = Constants.PropertyTypes.System
             });
         }
 
@@ -781,7 +781,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
                     {
                         Key = ca.Name,
                         Value = ca.Value,
-                        Type = "CustomAttribute"
+                        Type = Constants.PropertyTypes.CustomAttribute
                     });
                 }
             }
@@ -896,11 +896,11 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         {
             // Only the two known types are kept. Properties of any other Type, such as "System",
             // are never written back.
-            if (property.Type == "ExtendedProperty")
+            if (property.Type == Constants.PropertyTypes.ExtendedProperty)
             {
                 extendedProperties.Add(property);
             }
-            else if (property.Type == "CustomAttribute")
+            else if (property.Type == Constants.PropertyTypes.CustomAttribute)
             {
                 customProperties.Add(property);
             }
@@ -960,7 +960,7 @@ public class Adapter : Autodesk.Vault.Connector.Extensibility.IAdapter
         }
 
         var folderPropertyList = properties
-            .Where(p => p.Type == "ExtendedProperty")
+            .Where(p => p.Type == Constants.PropertyTypes.ExtendedProperty)
             .ToList();
 
         if (folderPropertyList.Count == 0)

@@ -3,6 +3,7 @@ using Autodesk.Acc.Client.Providers;
 using Autodesk.Http;
 using Autodesk.SDKManager;
 using Autodesk.Vault.Connector.Common.Aps;
+using Connectivity.Connector.DataAdapter.Acc.Utils;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -39,9 +40,9 @@ public class ClientManager : IClientManager
 
         // Any value other than "Stg" or "Staging" (case-insensitive), including a missing key,
         // selects production.
-        var envValue = _accSettings["Env"] ?? "Prd";
-        _environment = envValue.Equals("Stg", StringComparison.OrdinalIgnoreCase)
-                    || envValue.Equals("Staging", StringComparison.OrdinalIgnoreCase)
+        var envValue = _accSettings["Env"] ?? Constants.EnvironmentNames.Production;
+        _environment = envValue.Equals(Constants.EnvironmentNames.Staging, StringComparison.OrdinalIgnoreCase)
+                    || envValue.Equals(Constants.EnvironmentNames.StagingLong, StringComparison.OrdinalIgnoreCase)
             ? AdskEnvironment.Stg
             : AdskEnvironment.Prd;
 
@@ -95,7 +96,7 @@ public class ClientManager : IClientManager
                 {
                     CustomSigner = new AccSigner(_ => ApsTokenContainer.Instance.AccessToken, null)
                 },
-                Host = new UriFragment { Scheme = "https", Host = _apiHost }
+                Host = new UriFragment { Scheme = Constants.Protocols.Https, Host = _apiHost }
             };
 
             // The bulkhead sits right after request info is attached; the 429 logger sits just
