@@ -16,11 +16,11 @@ namespace CSharpCustomActions
             try
             {
                 string VDirtoremove = GetMSIPropertyFromCustomActionData(session, "VIRTUALDIRECTORY");
-                string VirtualDirectory = GetMSIPropertyFromCustomActionData(session, "IISWEBSITENAME");
+                string WebSiteName = GetMSIPropertyFromCustomActionData(session, "IISWEBSITENAME");
 
                 session.Log(string.Format("session.CustomActionData() is {0}", session.CustomActionData.ToString()));
                 session.Log(string.Format("Extracted Property VIRTUALDIRECTORY value is {0}", VDirtoremove));
-                session.Log(string.Format("Extracted Property IISWEBSITENAME value is {0}", VirtualDirectory));
+                session.Log(string.Format("Extracted Property IISWEBSITENAME value is {0}", WebSiteName));
 
                 // An empty name would make the path end in ROOT/, which is the site root, so
                 // without this return the whole root tree could be deleted.
@@ -31,7 +31,7 @@ namespace CSharpCustomActions
 
                 // The "ROOT" section in the DirectoryEntry adress is CaSEsenSiTive!
                 AutodeskDMWebDir =
-              new DirectoryEntry(string.Format("IIS://LocalHost/W3SVC/{0}/ROOT/{1}",GetIISWebSiteID(VirtualDirectory, session), VDirtoremove));
+              new DirectoryEntry(string.Format("IIS://LocalHost/W3SVC/{0}/ROOT/{1}",GetIISWebSiteID(WebSiteName, session), VDirtoremove));
 
                 // Test if the vdir exists and has any properties, otherwise do nothing 
                 if (AutodeskDMWebDir != null &&
@@ -128,10 +128,10 @@ namespace CSharpCustomActions
             try
             {
                 entry = new DirectoryEntry("IIS://LocalHost/W3SVC");
-                string AdspPath = entry.SchemaClassName.ToString();
-                session.Log(string.Format("DE.SchemaClassName is: {0}", AdspPath));
+                string SchemaClassName = entry.SchemaClassName.ToString();
+                session.Log(string.Format("DE.SchemaClassName is: {0}", SchemaClassName));
                 // Children are only searched when the entry really is the web service object.
-                if (AdspPath.EndsWith("Service"))
+                if (SchemaClassName.EndsWith("Service"))
                 {
                     foreach (DirectoryEntry e in entry.Children)
                     {
