@@ -55,15 +55,11 @@ public class DotnetActionState
         {
             if(typeName.Equals(typeof(DotnetActionState).Name))
             {
-                Type resolvedType = typeof(DotnetActionState);
-                GC.KeepAlive(this);
-                return resolvedType;
+                return typeof(DotnetActionState);
             }
             if(typeName.Equals(typeof(DotnetActionParam).Name))
             {
-                Type resolvedType = typeof(DotnetActionParam);
-                GC.KeepAlive(this);
-                return resolvedType;
+                return typeof(DotnetActionParam);
             }
             return null;
         }
@@ -87,10 +83,10 @@ class InstallState
 
     public InstallState(DotnetActionState actionstate, bool loadstate)
     {
-        int physicalpath = 
+        int directoryLength = 
             actionstate.Assembly.LastIndexOf(Path.DirectorySeparatorChar) + 1;
         string installstatepath = 
-            actionstate.Assembly.Substring(0, physicalpath) 
+            actionstate.Assembly.Substring(0, directoryLength) 
             + actionstate.ActionId + ".installstate";
         m_installstatepath = installstatepath;
         if(loadstate)
@@ -127,12 +123,10 @@ class InstallState
         {
             statefile.Close();
         }
-        GC.KeepAlive(this);
     }
     public void Delete()
     {
         File.Delete(m_installstatepath);
-        GC.KeepAlive(this);
     }
     public IDictionary State
     {
