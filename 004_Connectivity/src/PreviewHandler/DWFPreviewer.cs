@@ -179,7 +179,7 @@ namespace Connectivity.PreviewHandler
 				}
 				finally
 				{
-					if(this.m_dwfWrapperDirtyServiceHost != null && this.m_dwfWrapperDirtyServiceHost != null)
+					if(this.m_dwfWrapperDirtyServiceHost != null)
 					{
 						((IDisposable)this.m_dwfWrapperDirtyServiceHost).Dispose();
 						this.m_dwfWrapperDirtyServiceHost = null;

@@ -262,11 +262,8 @@ namespace Connectivity.PreviewHandler
 		/// <param name="height"></param>
 		private void LoadPreview(string fileName, IntPtr parentHwnd, int width, int height)
 		{
-			// Reading the property creates dwfPreviewer, so the field read on the next line is not
-			// null.
+			// Reading the property creates dwfPreviewer, so the field read below is not null.
 			this.previewHandler = this.DwfPreviewer;
-
-			DwfPreviewer preivew = this.dwfPreviewer;
 
 			RECT rect = new RECT();
 			rect.left = 0;
@@ -277,13 +274,13 @@ namespace Connectivity.PreviewHandler
 			// Order: first the parent window and bounds, then the file, then DoPreview.
 			this.previewHandler.SetWindow(parentHwnd, ref rect);
 
-			((IInitializeWithFile)preivew).Initialize(fileName, 0);
+			((IInitializeWithFile)this.dwfPreviewer).Initialize(fileName, 0);
 
 			this.previewHandler.DoPreview();
 		}
 
 		/// <summary>
-		/// Process IDwfPreviewService.Reisze.
+		/// Process IDwfPreviewService.Resize.
 		/// </summary>
 		/// <param name="width"></param>
 		/// <param name="height"></param>
@@ -298,9 +295,7 @@ namespace Connectivity.PreviewHandler
 			rect.right = width;
 			rect.bottom = height;
 
-			IPreviewHandler preivew = this.previewHandler;
-			RECT tempRect = rect;
-			preivew.SetRect(ref tempRect);
+			this.previewHandler.SetRect(ref rect);
 		}
 
 		/// <summary>
