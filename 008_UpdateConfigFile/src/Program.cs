@@ -161,11 +161,11 @@ namespace UpdateConfigFile
                 // later runs.
                 XmlElement dependentAssembly = doc.CreateElement("dependentAssembly", NewNameSpace);
                 {
-                    XmlElement assemblyIdentit = doc.CreateElement(nodeInfo.AssemblyIdentity.Name, NewNameSpace);
-                    assemblyIdentit.SetAttribute("name", nodeInfo.Name);
-                    assemblyIdentit.SetAttribute("publicKeyToken", nodeInfo.AssemblyIdentity.PublicKeyToken);
-                    assemblyIdentit.SetAttribute("culture", nodeInfo.AssemblyIdentity.Culture);
-                    dependentAssembly.AppendChild(assemblyIdentit);
+                    XmlElement assemblyIdentity = doc.CreateElement(nodeInfo.AssemblyIdentity.Name, NewNameSpace);
+                    assemblyIdentity.SetAttribute("name", nodeInfo.Name);
+                    assemblyIdentity.SetAttribute("publicKeyToken", nodeInfo.AssemblyIdentity.PublicKeyToken);
+                    assemblyIdentity.SetAttribute("culture", nodeInfo.AssemblyIdentity.Culture);
+                    dependentAssembly.AppendChild(assemblyIdentity);
                     {
                         XmlElement bindingRedirect = doc.CreateElement(nodeInfo.BindingRedirect.Name, NewNameSpace);
                         bindingRedirect.SetAttribute("oldVersion", nodeInfo.BindingRedirect.OldVersion);
@@ -214,8 +214,6 @@ namespace UpdateConfigFile
             if (node != null)
             {
                 Console.WriteLine(node.NamespaceURI);
-                // The clone is made but never used, and it leaves the document unchanged.
-                var myNewNode = node.CloneNode(true);
                 foreach (KeyValuePair<string, string> kv in attributeNames)
                 {
                     var attr = node.Attributes[kv.Key];
